@@ -371,7 +371,7 @@ namespace QUATEVIA.API.PP.SSR.GENRHA
 		static void Main(string[] args)
 		{
 			// répertoire de travail
-			string sRep = @"C:\projetVS\SSR\CtlFmt\fichiers_test";
+			string sRep = (args.Length > 0) ? args[0] : @"C:\projetVS\SSR\CtlFmt\fichiers_test";
 			// dll à tester
 			CtlRHS myCtlRHS = new CtlRHS();
 
@@ -389,10 +389,10 @@ namespace QUATEVIA.API.PP.SSR.GENRHA
 			long lNbErr    = lNbLu;
 
 			// appel avec les éléments souhaités
-			sFicTest    = sRep +@"\RHS_M05.txt";
-			sFicResult  = sRep +@"\res.txt";
-			sFicLog     = sRep +@"\res_log.txt";
-			sFicErr     = sRep +@"\res_err.txt";
+			sFicTest    = Path.Combine(sRep, @"RHS_M05.txt");
+			sFicResult  = Path.Combine(sRep, @"res.txt");
+			sFicLog     = Path.Combine(sRep, @"res_log.txt");
+			sFicErr     = Path.Combine(sRep, @"res_err.txt");
 			sFINESS     = @"630000131";
 			iTrim       = 3;
 			iAnn        = 2008;
@@ -400,10 +400,10 @@ namespace QUATEVIA.API.PP.SSR.GENRHA
 			myCtlRHS.ctlCoherRHS(sFicTest,sFicResult, sFicLog, sFicErr, sFINESS,iTrim, iAnn, out lNbLu, out lNbIgnore, out lNbErr);
 
 			// appel avec les éléments souhaités
-			sFicTest    = sRep + @"\RHS_M05.grp.txt";
-			sFicResult  = sRep + @"\res.grp.txt";
-			sFicLog     = sRep + @"\res_log.grp.txt";
-			sFicErr     = sRep + @"\res_err.grp.txt";
+			sFicTest    = Path.Combine(sRep, @"RHS_M05.grp.txt");
+			sFicResult  = Path.Combine(sRep, @"res.grp.txt");
+			sFicLog     = Path.Combine(sRep, @"res_log.grp.txt");
+			sFicErr     = Path.Combine(sRep, @"res_err.grp.txt");
 			sFINESS     = @"630000131";
 			iTrim       = 3;
 			iAnn        = 2008;
