@@ -71,10 +71,10 @@ namespace QUATEVIA.API.PP.SSR.GENRHA
 		/// </summary>
 		private bool verifNoSem (string sRHS, int iOffGrp, int iTrimestre, int iAnnee)
 		{
-			int[] iMax1998 = {199813, 199912, 200013, 200113, 200213, 200313, 200413, 200513, 200613, 200713, 200813, 200913, 201013};
-			int[] iMax1999 = {199826, 199925, 200026, 200126, 200226, 200326, 200426, 200526, 200626, 200726, 200826, 200926, 201025};
-			int[] iMax2000 = {199839, 199939, 200039, 200139, 200239, 200339, 200440, 200539, 200639, 200739, 200839, 200939, 201039};
-			int[] iMax2001 = {199853, 199952, 200052, 200152, 200252, 200352, 200453, 200552, 200652, 200752, 200852, 200953, 201053};
+			int[] iMaxTrim1 = {199813, 199912, 200013, 200113, 200213, 200313, 200413, 200513, 200613, 200713, 200813, 200913, 201013};
+			int[] iMaxTrim2 = {199826, 199925, 200026, 200126, 200226, 200326, 200426, 200526, 200626, 200726, 200826, 200926, 201025};
+			int[] iMaxTrim3 = {199839, 199939, 200039, 200139, 200239, 200339, 200440, 200539, 200639, 200739, 200839, 200939, 201039};
+			int[] iMaxTrim4 = {199853, 199952, 200052, 200152, 200252, 200352, 200453, 200552, 200652, 200752, 200852, 200953, 201053};
 
 			int iMaxSem = 0;
 			int iMinSem = 999999;
@@ -85,16 +85,16 @@ namespace QUATEVIA.API.PP.SSR.GENRHA
 				switch (iTrimestre)
 				{
 					case 3:
-						iMaxSem = iMax1998[iAnnee-ANNEE_DEB_SSR];
+						iMaxSem = iMaxTrim1[iAnnee-ANNEE_DEB_SSR];
 						break;
 					case 6:
-						iMaxSem = iMax1999[iAnnee-ANNEE_DEB_SSR];
+						iMaxSem = iMaxTrim2[iAnnee-ANNEE_DEB_SSR];
 						break;
 					case 9:
-						iMaxSem = iMax2000[iAnnee-ANNEE_DEB_SSR];
+						iMaxSem = iMaxTrim3[iAnnee-ANNEE_DEB_SSR];
 						break;
 					default:
-						iMaxSem = iMax2001[iAnnee-ANNEE_DEB_SSR];
+						iMaxSem = iMaxTrim4[iAnnee-ANNEE_DEB_SSR];
 						break;
 				}
 			
