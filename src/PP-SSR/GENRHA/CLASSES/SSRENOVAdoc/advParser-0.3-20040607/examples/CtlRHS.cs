@@ -62,7 +62,7 @@ namespace QUATEVIA.API.PP.SSR.GENRHA
 		/// </summary>
 		private bool verifFINES (string sRHS, int iOffGrp, string sFINESS)
 		{
-			return (sRHS.Substring(iOffGrp,9)== sFINESS);
+			return (sRHS.Substring(OFS_NO_FINESS+iOffGrp,TAIL_NO_FINESS)== sFINESS);
 		}
 
 		/// <summary>
