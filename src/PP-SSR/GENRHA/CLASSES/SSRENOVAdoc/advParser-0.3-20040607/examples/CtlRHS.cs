@@ -60,7 +60,7 @@ namespace QUATEVIA.API.PP.SSR.GENRHA
 		/// controle que le finess soit cohérent avec le fichier issu
 		///	de la tarification
 		/// </summary>
-		private bool verifFINES (string sRHS, int iOffGrp, string sFINESS)
+		private bool verifFINESS (string sRHS, int iOffGrp, string sFINESS)
 		{
 			return (sRHS.Substring(OFS_NO_FINESS+iOffGrp,TAIL_NO_FINESS)== sFINESS);
 		}
@@ -246,7 +246,7 @@ namespace QUATEVIA.API.PP.SSR.GENRHA
 							if (verifCarUtil(lignelue))
 							{
 								// controle FINESS identique à celui du fichier traité
-								if (verifFINES (lignelue, iOffGrp, sFINESS))
+								if (verifFINESS (lignelue, iOffGrp, sFINESS))
 								{
 									// controle que l'on a bien l'année demandée (HP si diff)
 									if (!verifNoSem (lignelue, iOffGrp, iTrimestre, iAnnee))
