@@ -385,8 +385,8 @@ namespace QUATEVIA.API.PP.SSR.GENRHA
 			int iAnn ;
 			// paramètres retour
 			long lNbLu = 0;
-			long lNbIgnore = lNbLu;
-			long lNbErr    = lNbLu;
+			long lNbIgnore = 0;
+			long lNbErr    = 0;
 
 			// appel avec les éléments souhaités
 			sFicTest    = Path.Combine(sRep, @"RHS_M05.txt");
@@ -408,8 +408,7 @@ namespace QUATEVIA.API.PP.SSR.GENRHA
 			iTrim       = 3;
 			iAnn        = 2008;
 
-			long val=0;
-			lNbErr=val;lNbIgnore=val;lNbLu=val;
+			lNbErr=0;lNbIgnore=0;lNbLu=0;
 
 			myCtlRHS.ctlCoherRHS(sFicTest,sFicResult, sFicLog,sFicErr,sFINESS,iTrim, iAnn, out lNbLu, out lNbIgnore, out lNbErr);
 		}
